@@ -126,6 +126,7 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
             }
             catch (ObjectNotFoundException e)
             {
+                DeleteResourceSetFromCache(resourceLibraryName);
                 throw new ResourceLibraryNotFoundException(e, resourceLibraryName);
             }
 
