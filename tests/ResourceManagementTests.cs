@@ -77,15 +77,15 @@ namespace BrariVan.Core.ResourceManagement.Tests
         }
 
         [Fact]
-        public void GetResourceSetGivesALineBreakBackWholeFromTheCache()
+        public void GetResourceSetGivesLineBreaksAndSeparatorsBackWholeFromTheCache()
         {
-            CreateLibrary("Lines", "first\r\nsecond");
+            CreateLibrary("Lines", "first\r\nsecond\nthird\ffourth|fifth");
             _resourceManagement.GetResourceSet("Lines", English);
 
             ResourceSet cached = _resourceManagement.GetResourceSet("Lines", English);
 
             Assert.Single(cached.Values);
-            Assert.Equal("first\r\nsecond", cached.Values["Text"].StringValue);
+            Assert.Equal("first\r\nsecond\nthird\ffourth|fifth", cached.Values["Text"].StringValue);
         }
 
         [Fact]

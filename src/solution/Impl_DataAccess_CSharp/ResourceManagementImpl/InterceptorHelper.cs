@@ -9,7 +9,7 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
     {
         static object _interceptorCreationLock = new object();
         static Type _interceptorClassReflectedType;
-        static bool _interceptorClassInitialized;
+        static volatile bool _interceptorClassInitialized;
 
 
         /// <summary>
@@ -26,8 +26,6 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
                 {
                     if (_interceptorClassInitialized == false)
                     {
-                        _interceptorClassInitialized = true;
-
                         try
                         {
                             string interceptorClassAssemblyString = null;
@@ -53,6 +51,8 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
                         {
                             throw new ResourceManagementException(ex, Framework.ErrorHandling.ErrorCode.ComponentInitializationError, new object[] { "Service Interceptor" });
                         }
+
+                        _interceptorClassInitialized = true;
                     }
                 }
             }

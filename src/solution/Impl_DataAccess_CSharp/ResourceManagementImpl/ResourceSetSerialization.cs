@@ -21,6 +21,7 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
         private const int ResourceSetRecordPartsCount = 5;
         private const int ResourceSetValueRecordPartsCount = 6;
         private const int ResourceSetVersionIndex = 3;
+        private const string EscapeString = "\u001B";
         #endregion
 
         #region Public Methods
@@ -52,9 +53,9 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
                             ResourceSetValue resourceValue =
                                 new ResourceSetValue(returnVal, Int32.Parse(columnValues[0]),
                                                      Int32.Parse(columnValues[1]), columnValues[2],
-                                                     columnValues[3].Replace(NewLineReplacement, NewLineString), 
-                                                     columnValues[4].Replace(NewLineReplacement, NewLineString), 
-                                                     columnValues[5].Replace(NewLineReplacement, NewLineString));
+                                                     Unescape(columnValues[3]), 
+                                                     Unescape(columnValues[4]), 
+                                                     Unescape(columnValues[5]));
                             returnVal.Add(resourceValue);
                         }
                         catch (Exception exception)
@@ -110,13 +111,13 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
                                                                      resourceValue.ResourceValueId,
                                                                      resourceValue.ResourceName,
                                                                      resourceValue.StringValue != null ? 
-                                                                        resourceValue.StringValue.Replace(NewLineString, NewLineReplacement) :
+                                                                        Escape(resourceValue.StringValue) :
                                                                         string.Empty,
                                                                          resourceValue.DefaultStringValue != null ?
-                                                                        resourceValue.DefaultStringValue.Replace(NewLineString, NewLineReplacement) :
+                                                                        Escape(resourceValue.DefaultStringValue) :
                                                                         string.Empty,
                                                                          resourceValue.CustomStringValue != null ?
-                                                                        resourceValue.CustomStringValue.Replace(NewLineString, NewLineReplacement) :
+                                                                        Escape(resourceValue.CustomStringValue) :
                                                                         string.Empty));
                         cacheWriter.WriteLine(recordBuilder.ToString());
                         cacheRecordsProcessed++;
@@ -128,6 +129,27 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
                 Log.Error("Resource Set cache file write error processing line {0}", cacheRecordsProcessed);
                 throw;
             }
+        }
+        #endregion
+
+        #region Private Methods
+
+        /// <summary>
+        /// Keeps a value on its line: "\r\n" becomes NewLineReplacement, and EscapeString followed by a letter
+        /// stands for itself, a form feed, a bare carriage return or line feed and the separator.
+        /// </summary>
+        private static string Escape(string value)
+        {
+            return value.Replace(EscapeString, EscapeString + "e").Replace(NewLineReplacement, EscapeString + "f")
+                        .Replace(NewLineString, NewLineReplacement).Replace("\r", EscapeString + "r")
+                        .Replace("\n", EscapeString + "n").Replace("|", EscapeString + "p");
+        }
+
+        private static string Unescape(string value)
+        {
+            return value.Replace(NewLineReplacement, NewLineString).Replace(EscapeString + "f", NewLineReplacement)
+                        .Replace(EscapeString + "r", "\r").Replace(EscapeString + "n", "\n")
+                        .Replace(EscapeString + "p", "|").Replace(EscapeString + "e", EscapeString);
         }
         #endregion
     }
