@@ -40,7 +40,7 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
                                                               ResourceSetRecordPartsCount);
 
                     returnVal = new ResourceSet(Int32.Parse(columnValues[0]), columnValues[1],
-                                                columnValues[2], Int32.Parse(columnValues[3]));
+                                                columnValues[2], Int32.Parse(columnValues[ResourceSetVersionIndex]));
                     int resourceValueCount = Int32.Parse(columnValues[4]);
                     for (int i = 1; i <= resourceValueCount; i++)
                     {
@@ -80,7 +80,7 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
                     string cacheRecord = cacheReader.ReadLine();
                     string[] columnValues = cacheRecord.Split(DataSeperatorChar,
                                                               ResourceSetRecordPartsCount);
-                    returnVal = Int32.Parse(columnValues[ResourceSetVersionIndex]); ;
+                    returnVal = Int32.Parse(columnValues[ResourceSetVersionIndex]);
                     cacheReader.DiscardBufferedData();
                 }
             }
