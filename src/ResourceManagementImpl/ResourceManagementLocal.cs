@@ -99,7 +99,7 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
         {
             try
             {
-                Stopwatch tW = Log.TraceIn(ServiceLoggingCategory);
+                Stopwatch stopwatch = Log.TraceIn(ServiceLoggingCategory);
 
                 if (Observer != null)
                 {
@@ -112,7 +112,7 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
                     Observer.PostSetCustomString(securityCredentials, resourceValueId, resourceValue);
                 }
 
-                Log.TraceOut(ServiceLoggingCategory, tW);
+                Log.TraceOut(ServiceLoggingCategory, stopwatch);
             }
             catch (BaseException)
             {
@@ -128,7 +128,7 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
         {
             try
             {
-                Stopwatch tW = Log.TraceIn(ServiceLoggingCategory);
+                Stopwatch stopwatch = Log.TraceIn(ServiceLoggingCategory);
 
                 if (Observer != null)
                 {
@@ -141,7 +141,7 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
                     Observer.PostCreateResourceLibrary(securityCredentials, resourceLibrary);
                 }
 
-                Log.TraceOut(ServiceLoggingCategory, tW);
+                Log.TraceOut(ServiceLoggingCategory, stopwatch);
             }
             catch (BaseException)
             {
@@ -157,7 +157,7 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
         {
             try
             {
-                Stopwatch tW = Log.TraceIn(ServiceLoggingCategory);
+                Stopwatch stopwatch = Log.TraceIn(ServiceLoggingCategory);
 
                 if (Observer != null)
                 {
@@ -170,7 +170,7 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
                     Observer.PostDeleteResourceLibrary(securityCredentials, resourceLibrary);
                 }
 
-                Log.TraceOut(ServiceLoggingCategory, tW);
+                Log.TraceOut(ServiceLoggingCategory, stopwatch);
             }
             catch (BaseException)
             {
@@ -186,7 +186,7 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
         {
             try
             {
-                Stopwatch tW = Log.TraceIn(ServiceLoggingCategory);
+                Stopwatch stopwatch = Log.TraceIn(ServiceLoggingCategory);
 
                 if (Observer != null)
                 {
@@ -199,7 +199,7 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
                     Observer.PostUpdateResourceLibrary(securityCredentials, resourceLibrary);
                 }
 
-                Log.TraceOut(ServiceLoggingCategory, tW);
+                Log.TraceOut(ServiceLoggingCategory, stopwatch);
             }
             catch (BaseException)
             {
@@ -213,24 +213,24 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
 
         public override ResourceLibrary GetResourceLibrary(string name)
         {
-            ResourceLibrary _resourceLibrary;
+            ResourceLibrary resourceLibrary;
 
             try
             {
-                Stopwatch tW = Log.TraceIn(ServiceLoggingCategory);
+                Stopwatch stopwatch = Log.TraceIn(ServiceLoggingCategory);
 
                 if (Observer != null)
                 {
                     Observer.PreGetResourceLibrary(name);
                 }
 
-                _resourceLibrary = _interceptor.GetResourceLibrary(name);
+                resourceLibrary = _interceptor.GetResourceLibrary(name);
                 if (Observer != null)
                 {
                     Observer.PostGetResourceLibrary(name);
                 }
 
-                Log.TraceOut(ServiceLoggingCategory, tW);
+                Log.TraceOut(ServiceLoggingCategory, stopwatch);
             }
             catch (BaseException)
             {
@@ -241,29 +241,29 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
                 throw new ResourceManagementException(ex);
             }
 
-            return _resourceLibrary;
+            return resourceLibrary;
         }
 
         public override ResourceSet GetResourceSet(string resourceLibraryName, CultureInfo cultureInfo)
         {
-            ResourceSet _resourceSet;
+            ResourceSet resourceSet;
 
             try
             {
-                Stopwatch tW = Log.TraceIn(ServiceLoggingCategory);
+                Stopwatch stopwatch = Log.TraceIn(ServiceLoggingCategory);
 
                 if (Observer != null)
                 {
                     Observer.PreGetResourceSet(resourceLibraryName, cultureInfo);
                 }
 
-                _resourceSet = _interceptor.GetResourceSet(resourceLibraryName, cultureInfo);
+                resourceSet = _interceptor.GetResourceSet(resourceLibraryName, cultureInfo);
                 if (Observer != null)
                 {
                     Observer.PostGetResourceSet(resourceLibraryName, cultureInfo);
                 }
 
-                Log.TraceOut(ServiceLoggingCategory, tW);
+                Log.TraceOut(ServiceLoggingCategory, stopwatch);
             }
             catch (BaseException)
             {
@@ -274,7 +274,7 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
                 throw new ResourceManagementException(ex);
             }
 
-            return _resourceSet;
+            return resourceSet;
         }
 
         public override void Dispose()
@@ -337,14 +337,11 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
 
         private void InitializeInterceptorInstance()
         {
-            ResourceManagementImpl _implementationInstance;
-            IResourceManagementSecureDelegator _implSecureDelegator;
-
-            _implementationInstance = this.GetImplementationInstance();
-            _implSecureDelegator = new ResourceManagementSecure(_implementationInstance);
+            ResourceManagementImpl implementationInstance = this.GetImplementationInstance();
+            IResourceManagementSecureDelegator implSecureDelegator = new ResourceManagementSecure(implementationInstance);
             _interceptor = InterceptorHelper.GetInterceptorInstance();
             _interceptor.OnInit(_credentials);
-            _interceptor.SecureDelegator = _implSecureDelegator;
+            _interceptor.SecureDelegator = implSecureDelegator;
         }
 
         private ResourceManagementImpl GetImplementationInstance()
