@@ -28,9 +28,7 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
                     {
                         try
                         {
-                            string interceptorClassAssemblyString = null;
-
-                            interceptorClassAssemblyString = ResourceManagement.ConfigurationManager.DeploymentSpec.InterceptorClass;
+                            string interceptorClassAssemblyString = ResourceManagement.ConfigurationManager.DeploymentSpec.InterceptorClass;
 
                             if (ValueUtility.IsNotEmptyOrNullString(interceptorClassAssemblyString))
                             {

@@ -48,8 +48,7 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
 
         public override ResourceSet GetResourceSet(string resourceLibraryName, CultureInfo cultureInfo)
         {
-            ResourceSet resourceSet = GetUpToDateResourceSet(resourceLibraryName, cultureInfo);
-            return resourceSet;
+            return GetUpToDateResourceSet(resourceLibraryName, cultureInfo);
         }
 
         public override void SetCustomString(SecurityCredentials securityCredentials, int resourceValueId, string customString)
@@ -454,8 +453,7 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
 
             string componentPassword = ComponentEncryption.CreateComponentPassword(componentName); 
 
-			ComponentName cn = new ComponentName(componentName, componentPassword);
-			return cn;
+			return new ComponentName(componentName, componentPassword);
 		}
 
         #endregion

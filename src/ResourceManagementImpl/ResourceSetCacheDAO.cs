@@ -133,9 +133,7 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
         private string[] GetFilesToBeDeleted(string resourceLibraryName)
         {
             string filter = resourceLibraryName + "*." + FileNameExtension;
-            string[] filePaths = Directory.GetFiles(_cachePath, filter);
-
-            return filePaths;
+            return Directory.GetFiles(_cachePath, filter);
         }
 
         private void Persist(ResourceSet resourceSet, string filePath)
@@ -145,16 +143,12 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
 
         private ResourceSet Get(string filePath)
         {
-            ResourceSet resourceSet = ResourceSetSerialization.Load(filePath);
-
-            return resourceSet;
+            return ResourceSetSerialization.Load(filePath);
         }
 
         private int GetVersion(string filePath)
         {
-            int resourceSetVersion = ResourceSetSerialization.GetVersion(filePath);
-
-            return resourceSetVersion;
+            return ResourceSetSerialization.GetVersion(filePath);
         }
 
         private string GetFilePath(string resourceLibraryName, CultureInfo cultureInfo)

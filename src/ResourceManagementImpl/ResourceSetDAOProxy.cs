@@ -150,8 +150,7 @@ namespace BrariVan.Core.ResourceManagement.ResourceManagementImpl
         private void DeleteResourceSetFromCache(string resourceLibraryName)
         {
             Log.Warn("The following occured while loading a ResourceSet: The ResourceSet was found in the cache but the ResourceLibrary named '{0}' was not found. In response, all ResourceSets associated with the ResourceLibrary are being removed from the cache.", resourceLibraryName);
-            ResourceSetCacheDAO resourceSetCacheDAO = ResourceSetCacheDAO.Instance();
-            resourceSetCacheDAO.DeleteFor(resourceLibraryName);
+            _resourceSetCacheDAO.DeleteFor(resourceLibraryName);
         }
 
         public ResourceSet GetResourceSetFromCache(string resourceLibraryName, CultureInfo cultureInfo)
